@@ -46,7 +46,8 @@ namespace FenbeRo.Core.Remote
             // TaskCanceledException, which every method catches and reports as a timeout.
             _http = new HttpClient
             {
-                BaseAddress = new Uri(BaseUrl),
+                // API_BASE_URL (ending in /api/) points the client at another service.
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("API_BASE_URL") is { Length: > 0 } url ? url : BaseUrl),
                 Timeout = TimeSpan.FromSeconds(30)
             };
 

@@ -25,8 +25,10 @@ namespace FenbeRo.Core.Updates
     /// </summary>
     public sealed class UpdateService : IDisposable
     {
-        private const string VersionApiUrl ="http://api.app-updates.example/api/update/version.php";
-        private const string VelopackFeedUrl = "http://api.app-updates.example/updates";
+        // UPDATE_BASE_URL, when set, replaces the update host for both addresses.
+        private static string UpdateBaseUrl => Environment.GetEnvironmentVariable("UPDATE_BASE_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "http://api.app-updates.example";
+        private static string VersionApiUrl => UpdateBaseUrl + "/api/update/version.php";
+        private static string VelopackFeedUrl => UpdateBaseUrl + "/updates";
 
         private const bool AllowDevelopmentBuildUpdate = false;
 
