@@ -651,8 +651,8 @@ namespace FenbeRo.Core.Publishing
             CancellationToken cancellationToken)
         {
             // Publishing also runs on the dispatcher; result is set inside the lambda and read
-            // only after the double await has completed it. The author name is always passed as an
-            // empty string.
+            // only after the double await has completed it. The link is always passed as an empty
+            // string.
             await WaitForTaskControlAsync(cancellationToken);
 
             var result = false;
@@ -662,11 +662,11 @@ namespace FenbeRo.Core.Publishing
                 await WaitForTaskControlAsync(cancellationToken);
 
                 result = await _publisher.PublishAsync(
-                    groupUrl: groupUrl,
-                    content: content,
-                    authorName: "",
+                    targetUrl: groupUrl,
+                    text: content,
+                    link: "",
                     imagePaths: imagePaths,
-                    statusCallback: message => Status(message),
+                    onStatus: message => Status(message),
                     pauseController: _pauseController,
                     cancellationToken: cancellationToken);
             });

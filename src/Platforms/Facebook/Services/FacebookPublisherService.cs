@@ -9,7 +9,6 @@
  * sequence between steps.
  */
 using System.Text.Json;
-using FenbeRo.Core.Debugging;
 using FenbeRo.Core.Remote;
 using FenbeRo.Core.Tasks;
 using Microsoft.Web.WebView2.Core;

@@ -937,14 +937,15 @@ namespace FenbeRo.Platforms.Facebook.Views
         /// <summary>
         /// Worker entry point for both StartAsync and ResumeAsync. It posts the loop to this
         /// window's Dispatcher because the loop reads and sets WPF controls, such as
-        /// TargetsComboBox, that only the UI thread may touch.
+        /// TargetsComboBox, that only the UI thread may touch. InvokeAsync with an async lambda
+        /// yields a task of a task, so it is awaited twice to wait for the whole loop.
         /// </summary>
         private async Task ExecutePublishingTaskAsync(
     FacebookTaskState state,
     PauseController pauseController,
     CancellationToken cancellationToken)
         {
-            await Dispatcher.InvokeAsync(async () =>
+            await await Dispatcher.InvokeAsync(async () =>
             {
                 await ExecutePublishingLoopAsync(
                     state,
