@@ -64,8 +64,10 @@ public sealed class FacebookSessionService
 
         await NavigateAsync(HomeUrl);
 
+        // The stored copy carries the current flag just set, so a later UpdateAsync of
+        // CurrentAccount (the login check) does not write an older copy back.
         await _accountStorage.SetCurrentAsync(account.Id);
-        CurrentAccount = account;
+        CurrentAccount = await _accountStorage.GetByIdAsync(account.Id) ?? account;
         IsReady = true;
     }
 
