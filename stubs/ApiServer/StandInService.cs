@@ -19,6 +19,7 @@ public static class StandInService
         });
 
         builder.Services.AddSingleton<StandInStore>();
+        builder.Services.AddSingleton<PublishingStore>();
 
         var app = builder.Build();
         var api = app.MapGroup("/api");
@@ -87,6 +88,8 @@ public static class StandInService
                 ? Results.Json(new { success = true })
                 : Failure("إجابة الأمان غير صحيحة.");
         });
+
+        api.MapPublishing(app.Configuration);
 
         return app;
     }

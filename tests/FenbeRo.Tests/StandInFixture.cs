@@ -8,6 +8,7 @@ using FenbeRo.Core.Remote;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -25,6 +26,11 @@ public sealed class StandInFixture : IAsyncLifetime
     private WebApplication? _app;
 
     public string BaseUrl { get; private set; } = string.Empty;
+
+    /// <summary>
+    /// The stand-in's settings (advertisement text, update policy), read on every request.
+    /// </summary>
+    public IConfiguration Settings => _app!.Configuration;
 
     public async Task InitializeAsync()
     {
