@@ -97,6 +97,10 @@ namespace FenbeRo
 
             _shutDown = true;
 
+            // Owned windows close first, while the task manager they use is still alive.
+            foreach (var window in OwnedWindows.Cast<Window>().ToList())
+                window.Close();
+
             try
             {
                 _extractionCts?.Cancel();

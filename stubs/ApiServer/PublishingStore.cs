@@ -3,6 +3,8 @@
  * publishing jobs, kept in memory. Schedules and jobs are numbered across all users; every
  * method works only on the signed-in user's own data. One lock guards everything.
  */
+using System.Globalization;
+
 namespace ApiServer;
 
 public sealed record StandInGroup(string GroupId, string GroupName, string GroupUrl);
@@ -143,7 +145,7 @@ public sealed class PublishingStore
         if (request.GroupFacebookIds.All(string.IsNullOrWhiteSpace))
             return (null, "اختر جروبًا واحدًا على الأقل.");
 
-        if (!DateTime.TryParse(request.ScheduledAt, out var scheduledAt))
+        if (!DateTime.TryParse(request.ScheduledAt, CultureInfo.InvariantCulture, DateTimeStyles.None, out var scheduledAt))
             return (null, "موعد النشر غير صالح.");
 
         lock (_lock)
