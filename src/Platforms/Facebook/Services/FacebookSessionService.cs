@@ -98,11 +98,10 @@ public sealed class FacebookSessionService
     /// </summary>
     public async Task<string> ExecuteScriptAsync(string script)
     {
-        var webView = CurrentWebView?.CoreWebView2 != null
-            ? CurrentWebView
-            : throw new InvalidOperationException("جلسة المتصفح غير جاهزة.");
+        if (CurrentWebView?.CoreWebView2 == null)
+            throw new InvalidOperationException("جلسة المتصفح غير جاهزة.");
 
-        return await webView.ExecuteScriptAsync(script);
+        return await CurrentWebView.ExecuteScriptAsync(script);
     }
 
     /// <summary>
