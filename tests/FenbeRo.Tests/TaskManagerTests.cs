@@ -46,8 +46,17 @@ public sealed class TaskManagerTests : IDisposable
         Assert.True(await _manager.ResumeAsync(task.TaskId, executor));
         await WaitUntilAsync(() => task.ProcessedCount == 1);
 
+        // The manager sets Completed, saves, then raises TaskChanged: the test waits for the event
+        // so that the file it reads is the one saved.
+        var saved = new TaskCompletionSource();
+        _manager.TaskChanged += state =>
+        {
+            if (state.Status == FacebookTaskStatus.Completed)
+                saved.TrySetResult();
+        };
+
         step.Release();
-        await WaitUntilAsync(() => _manager.Get(task.TaskId)!.Status == FacebookTaskStatus.Completed);
+        await saved.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(2, (await _persistence.LoadAsync(task.TaskId))!.ProcessedCount);
     }
 
