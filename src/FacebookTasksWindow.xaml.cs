@@ -186,7 +186,7 @@ namespace FenbeRo
                 StringComparison.OrdinalIgnoreCase);
         }
 
-        private static string GetStatusText(FacebookTaskStatus status)
+        internal static string GetStatusText(FacebookTaskStatus status)
         {
             // Status values not listed fall back to the enum name.
             return status switch

@@ -4,7 +4,8 @@
  * queue worker, and hands them to the windows it opens. From here the user keeps Facebook
  * accounts and opens one in the browser, searches for groups or pages and keeps them as targets,
  * extracts groups, analyses the open group or page, runs the queue worker, and opens the
- * publisher, targets, multi-account, schedule, tasks, people, interactions and debug windows.
+ * publisher, targets, multi-account, schedule, tasks, people, interactions and debug windows. It
+ * keeps the publisher window it opened last, and pauses, resumes or cancels that window's task.
  * Closing or logging out stops the worker, pauses and disposes the tasks and closes the session.
  * The update check runs once, when the first main window of the process loads.
  */
@@ -34,6 +35,12 @@ namespace FenbeRo
         private readonly TaskPersistenceService _taskPersistence = new();
         private readonly FacebookTaskManager _taskManager;
         private readonly VpsPublishWorker _worker;
+
+        /// <summary>
+        /// The publisher window opened last, for as long as it is open. The pause, resume and
+        /// cancel buttons beside the publisher button act on its current task.
+        /// </summary>
+        private FacebookPublisherWindow? _publisherWindow;
 
         private CancellationTokenSource? _extractionCts;
         private bool _shutDown;
@@ -445,7 +452,59 @@ namespace FenbeRo
 
         private void PublisherButton_Click(object sender, RoutedEventArgs e)
         {
-            ShowOwned(new FacebookPublisherWindow(_session, _taskManager));
+            var window = new FacebookPublisherWindow(_session, _taskManager);
+            _publisherWindow = window;
+            window.Closed += (_, _) =>
+            {
+                if (_publisherWindow == window)
+                    _publisherWindow = null;
+            };
+            ShowOwned(window);
+        }
+
+        private async void PublisherPauseButton_Click(object sender, RoutedEventArgs e)
+        {
+            await ControlPublisherTaskAsync(window => window.PauseCurrentTaskAsync(),
+                "تم إيقاف مهمة النشر مؤقتًا.", "لم يتم إيقاف مهمة النشر مؤقتًا.");
+        }
+
+        private async void PublisherResumeButton_Click(object sender, RoutedEventArgs e)
+        {
+            await ControlPublisherTaskAsync(window => window.ResumeCurrentTaskAsync(),
+                "تم استكمال مهمة النشر.", "لم يتم استكمال مهمة النشر.");
+        }
+
+        private async void PublisherCancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            await ControlPublisherTaskAsync(window => window.CancelCurrentTaskAsync(),
+                "تم إلغاء مهمة النشر.", "لم يتم إلغاء مهمة النشر.");
+        }
+
+        /// <summary>
+        /// Pauses, resumes or cancels the current task of the open publisher window, then shows
+        /// whether the task manager accepted it and the task's status in the status line.
+        /// </summary>
+        private async Task ControlPublisherTaskAsync(
+            Func<FacebookPublisherWindow, Task<bool>> control, string accepted, string refused)
+        {
+            var window = _publisherWindow;
+
+            if (window?.GetCurrentTask() == null)
+            {
+                MessageBox.Show(
+                    window == null ? "افتح نافذة النشر أولًا." : "لا توجد مهمة نشر في نافذة النشر.",
+                    "النشر", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            await RunAsync(async () =>
+            {
+                bool done = await control(window);
+                var task = window.GetCurrentTask();
+
+                SetStatus((done ? "✅ " + accepted : "⚠ " + refused) +
+                    " حالة المهمة: " + (task == null ? "غير معروفة" : FacebookTasksWindow.GetStatusText(task.Status)));
+            });
         }
 
         private void TargetsButton_Click(object sender, RoutedEventArgs e)
