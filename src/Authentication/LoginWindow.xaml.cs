@@ -3,7 +3,7 @@
  * opens the main window only for a successful response whose user record exists and has status
  * active. Errors appear in ErrorText, and the login button is disabled during the call. The
  * register and forgot-password buttons hide this window and open the matching screen with this
- * window as its owner.
+ * window as its owner; it closes when that screen closes.
  */
 using FenbeRo.Core.Remote;
 using System;
@@ -110,13 +110,15 @@ namespace FenbeRo.Authentication
             object sender,
             RoutedEventArgs e)
         {
-            // Owner is set and this window is only hidden, not closed; the back buttons on the
-            // opened screens create a fresh login window rather than reshowing this one.
+            // Owner is set and this window is only hidden until the opened screen closes; the back
+            // buttons on the opened screens create a fresh login window rather than reshowing
+            // this one.
             var registerWindow = new RegisterWindow
             {
                 Owner = this
             };
 
+            registerWindow.Closed += (_, _) => Close();
             registerWindow.Show();
             Hide();
         }
@@ -130,6 +132,7 @@ namespace FenbeRo.Authentication
                 Owner = this
             };
 
+            forgotPasswordWindow.Closed += (_, _) => Close();
             forgotPasswordWindow.Show();
             Hide();
         }
