@@ -88,6 +88,24 @@ public sealed class TaskManagerTests : IDisposable
     }
 
     [Fact]
+    public async Task Task_StartedTwiceAtOnce_RunsOnce()
+    {
+        var task = await CreateAsync();
+        int runs = 0;
+        Func<FacebookTaskState, PauseController, CancellationToken, Task> executor = (_, _, _) =>
+        {
+            Interlocked.Increment(ref runs);
+            return Task.CompletedTask;
+        };
+
+        var started = await Task.WhenAll(_manager.StartAsync(task.TaskId, executor), _manager.StartAsync(task.TaskId, executor));
+
+        Assert.Equal(1, started.Count(x => x));
+        await WaitUntilAsync(() => task.Status == FacebookTaskStatus.Completed);
+        Assert.Equal(1, runs);
+    }
+
+    [Fact]
     public async Task Tasks_RunningAtClose_AreResumePendingOrPausedAfterARestart()
     {
         var resumable = await CreateAsync();

@@ -215,44 +215,61 @@ namespace FenbeRo.Core.Tasks
             }
 
             // A run that is still alive, even one blocked on the pause gate, prevents a second
-            // start. The caller gets false and must use ResumeAsync instead.
-            if (runtime.RunningTask != null && !runtime.RunningTask.IsCompleted)
-            {
-                return false;
-            }
+            // start. The caller gets false and must use ResumeAsync instead. The claim holds that
+            // place until the run is launched, so a start that overlaps this one's save is refused
+            // too.
+            var claim = new TaskCompletionSource();
 
-            // A fresh token source for each run means a cancellation issued for an earlier run
-            // does not cancel this one.
-            runtime.ResetCancellation();
+            lock (runtime)
+            {
+                if (runtime.RunningTask != null && !runtime.RunningTask.IsCompleted)
+                {
+                    return false;
+                }
+
+                runtime.RunningTask = claim.Task;
+            }
 
             try
             {
-                // The gate is opened in case the job was left paused. A disposed gate throws here,
-                // and that is ignored.
-                runtime.Pause.Resume();
+                // A fresh token source for each run means a cancellation issued for an earlier run
+                // does not cancel this one.
+                runtime.ResetCancellation();
+
+                try
+                {
+                    // The gate is opened in case the job was left paused. A disposed gate throws
+                    // here, and that is ignored.
+                    runtime.Pause.Resume();
+                }
+                catch
+                {
+                }
+
+                runtime.State.Status = FacebookTaskStatus.Running;
+                // StartedAt keeps the first start time across restarts, while CompletedAt and
+                // LastError are cleared for the new run.
+                runtime.State.StartedAt ??= DateTime.Now;
+                runtime.State.CompletedAt = null;
+                runtime.State.LastError = string.Empty;
+                runtime.State.LastMessage = "▶ تم تشغيل المهمة.";
+
+                // The state is saved as Running before the background run exists. If the save
+                // throws, the exception leaves StartAsync and nothing is launched.
+                await SaveAndNotifyAsync(runtime.State);
+
+                // The run is not awaited. StartAsync returns true as soon as the run is scheduled,
+                // and its outcome is reported only through saved state and TaskChanged.
+                runtime.RunningTask = Task.Run(async () =>
+                {
+                    await ExecuteRuntimeAsync(runtime, executor);
+                });
             }
-            catch
+            finally
             {
+                // After a failed save the finished claim lets a later start through.
+                claim.TrySetResult();
             }
-
-            runtime.State.Status = FacebookTaskStatus.Running;
-            // StartedAt keeps the first start time across restarts, while CompletedAt and
-            // LastError are cleared for the new run.
-            runtime.State.StartedAt ??= DateTime.Now;
-            runtime.State.CompletedAt = null;
-            runtime.State.LastError = string.Empty;
-            runtime.State.LastMessage = "▶ تم تشغيل المهمة.";
-
-            // The state is saved as Running before the background run exists. If the save throws,
-            // the exception leaves StartAsync and nothing is launched.
-            await SaveAndNotifyAsync(runtime.State);
-
-            // The run is not awaited. StartAsync returns true as soon as the run is scheduled, and
-            // its outcome is reported only through saved state and TaskChanged.
-            runtime.RunningTask = Task.Run(async () =>
-            {
-                await ExecuteRuntimeAsync(runtime, executor);
-            });
 
             return true;
         }
