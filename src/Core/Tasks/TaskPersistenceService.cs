@@ -154,10 +154,9 @@ namespace FenbeRo.Core.Tasks
             }
             finally
             {
-                _ioLock.Release();
-
                 // Runs after every attempt, so a failed write or move leaves no .tmp behind; after
-                // a successful move the temp file no longer exists.
+                // a successful move the temp file no longer exists. It runs before the lock is
+                // released, so it never removes the temp file of the next save.
                 try
                 {
                     if (File.Exists(tempPath))
@@ -167,6 +166,8 @@ namespace FenbeRo.Core.Tasks
                 {
                     // تجاهل.
                 }
+
+                _ioLock.Release();
             }
         }
 

@@ -110,10 +110,9 @@ namespace FenbeRo.Platforms.Facebook.Services
             }
             finally
             {
-                _lock.Release();
-
                 // Runs whether the rename succeeded or not; after a successful Move the .tmp no
-                // longer exists, so this only removes what a failed write left behind.
+                // longer exists, so this only removes what a failed write left behind. It runs
+                // before the lock is released, so it never removes the next save's .tmp.
                 try
                 {
                     if (File.Exists(temp))
@@ -125,6 +124,8 @@ namespace FenbeRo.Platforms.Facebook.Services
                 {
                     // ignore
                 }
+
+                _lock.Release();
             }
         }
 
