@@ -141,6 +141,41 @@ public sealed class PublishingServiceTests : LocalDataFolder
     }
 
     [Fact]
+    public async Task Worker_StartedAgainWhileStopping_IsStoppedByTheNextStop()
+    {
+        var (api, _) = await _service.SignInNewUserAsync();
+        var accounts = new FacebookAccountStorageService();
+        using var worker = new VpsPublishWorker(api, accounts, new FacebookSessionService(accounts));
+        var polling = new SemaphoreSlim(0);
+        var release = new ManualResetEventSlim();
+        int polls = 0;
+
+        // The first loop is held inside its first poll, so the stop below has to wait for it.
+        worker.StatusChanged += line =>
+        {
+            if (line.Contains("📡") && Interlocked.Increment(ref polls) == 1)
+            {
+                polling.Release();
+                release.Wait();
+            }
+        };
+
+        worker.Start();
+        await polling.WaitAsync(TimeSpan.FromSeconds(5));
+        var stopping = worker.StopAsync();
+        worker.Start();
+        release.Set();
+        await stopping;
+
+        await worker.StopAsync();
+        int afterStop = polls;
+        await Task.Delay(4000);
+
+        Assert.False(worker.IsRunning);
+        Assert.Equal(afterStop, polls);
+    }
+
+    [Fact]
     public async Task Advertisement_ForAFreeUser_IsTheServiceText()
     {
         var (api, _) = await _service.SignInNewUserAsync();

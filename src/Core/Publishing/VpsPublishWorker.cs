@@ -87,7 +87,8 @@ namespace FenbeRo.Core.Publishing
 
             _running = true;
             _cts = new CancellationTokenSource();
-            _workerTask = Task.Run(() => WorkerLoopAsync(_cts.Token));
+            var token = _cts.Token;
+            _workerTask = Task.Run(() => WorkerLoopAsync(token));
 
             Status("🚀 VPS Publish Worker بدأ.");
         }
@@ -155,12 +156,15 @@ namespace FenbeRo.Core.Publishing
                 return;
 
             // Cleared before cancelling, so a Start call made while this method awaits the old
-            // loop can begin a second loop.
+            // loop can begin a second loop; this call then leaves that loop's token source and
+            // task alone.
             _running = false;
+            var cts = _cts;
+            var workerTask = _workerTask;
 
             try
             {
-                _cts?.Cancel();
+                cts?.Cancel();
             }
             catch
             {
@@ -180,18 +184,22 @@ namespace FenbeRo.Core.Publishing
             {
                 // StopAsync returns only after the current step ends; any exception from the loop
                 // task, including its cancellation, is discarded.
-                if (_workerTask != null)
-                    await _workerTask;
+                if (workerTask != null)
+                    await workerTask;
             }
             catch
             {
             }
 
-            _workerTask = null;
+            if (_cts == cts)
+            {
+                _workerTask = null;
+                _cts = null;
+            }
+
             // Disposed only after the loop task has completed, so the loop no longer reads its
             // token.
-            _cts?.Dispose();
-            _cts = null;
+            cts?.Dispose();
 
             Status("⏹ تم إيقاف VPS Publish Worker.");
         }
@@ -725,10 +733,10 @@ namespace FenbeRo.Core.Publishing
                 await File.WriteAllBytesAsync(file, data, cancellationToken);
                 return file;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
-                // Cancellation is rethrown; any other exception becomes null so the job continues
-                // without an image.
+                // Cancellation is rethrown; any other exception, the client's timeout included,
+                // becomes null so the job continues without an image.
                 throw;
             }
             catch (Exception ex)
