@@ -89,7 +89,8 @@ namespace FenbeRo
 
         /// <summary>
         /// Runs the three loads in order; if one throws, the later ones are skipped and only the
-        /// exception message reaches the status bar.
+        /// exception message reaches the status bar. A schedule load the server refuses keeps its
+        /// own message there.
         /// </summary>
         private async Task LoadAllAsync()
         {
@@ -98,8 +99,8 @@ namespace FenbeRo
                 SetStatus("جاري تحميل الحسابات والجروبات والجدولة...");
                 await LoadAccountsAsync();
                 await LoadGroupsAsync();
-                await LoadSchedulesAsync();
-                SetStatus("تم التحميل.");
+                if (await LoadSchedulesAsync())
+                    SetStatus("تم التحميل.");
             }
             catch (Exception ex)
             {
@@ -379,7 +380,7 @@ namespace FenbeRo
                 .ToLowerInvariant();
         }
 
-        private async Task LoadSchedulesAsync()
+        private async Task<bool> LoadSchedulesAsync()
         {
             // Cleared before the request, so on failure the grid is left empty and only the status
             // text explains why.
@@ -390,7 +391,7 @@ namespace FenbeRo
             if (!response.Success)
             {
                 SetStatus("تعذر تحميل الجداول: " + response.Error);
-                return;
+                return false;
             }
 
             // A null list from the server counts as no schedules.
@@ -398,6 +399,8 @@ namespace FenbeRo
             {
                 _schedules.Add(item);
             }
+
+            return true;
         }
 
         private void SelectAllAccountsButton_Click(object sender, RoutedEventArgs e)
@@ -501,15 +504,20 @@ namespace FenbeRo
             if (!int.TryParse(IntervalTextBox.Text, out int seconds))
                 return;
 
-            // The clamped value is written back to the box on every change, and the caret moves to
-            // the end so typing continues after the rewritten text.
+            // The clamped value is written back to the box only above the maximum, where more
+            // digits cannot help; a value still short of the minimum stays as typed. The caret
+            // moves to the end so typing continues after the rewritten text.
+            int typed = seconds;
             seconds = ClampInterval(seconds);
 
             _syncingInterval = true;
 
             IntervalSlider.Value = seconds;
-            IntervalTextBox.Text = seconds.ToString();
-            IntervalTextBox.CaretIndex = IntervalTextBox.Text.Length;
+            if (typed > seconds)
+            {
+                IntervalTextBox.Text = seconds.ToString();
+                IntervalTextBox.CaretIndex = IntervalTextBox.Text.Length;
+            }
             IntervalDescriptionText.Text = FormatInterval(seconds);
 
             _syncingInterval = false;
