@@ -46,17 +46,17 @@ namespace FenbeRo
 
         private void FacebookTasksWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            RefreshTasks();
-
-            StatusText.Text = "تم تحميل المهام.";
+            if (RefreshTasks())
+                StatusText.Text = "تم تحميل المهام.";
         }
 
         /// <summary>
         /// If GetAll or a row conversion throws, _allRows and the grid keep their previous contents
         /// and only the status line reports the error. The count shows all tasks, not just the ones
-        /// the current filter lets through.
+        /// the current filter lets through. Returns false after such an error, so callers keep it
+        /// on the status line.
         /// </summary>
-        private void RefreshTasks()
+        private bool RefreshTasks()
         {
             try
             {
@@ -69,10 +69,12 @@ namespace FenbeRo
                 ApplyFilter();
 
                 TaskCountText.Text = $"{tasks.Count} مهمة";
+                return true;
             }
             catch (Exception ex)
             {
                 StatusText.Text = "فشل تحميل المهام: " + ex.Message;
+                return false;
             }
         }
 
@@ -388,30 +390,34 @@ namespace FenbeRo
                 return;
             }
 
-            // Cancels one task at a time, awaiting each; an exception from one is swallowed so the
-            // rest are still cancelled, and the final message is shown whatever the individual
-            // results were.
+            // Cancels one task at a time, awaiting each; an exception from one is counted as a
+            // failure so the rest are still cancelled, and the final message names the failures.
+            int failed = 0;
+
             foreach (var task in active)
             {
                 try
                 {
-                    await _taskManager.CancelAsync(task.TaskId);
+                    if (!await _taskManager.CancelAsync(task.TaskId))
+                        failed++;
                 }
                 catch
                 {
+                    failed++;
                 }
             }
 
-            StatusText.Text = "■ تم إلغاء جميع المهام النشطة.";
+            StatusText.Text = failed == 0
+                ? "■ تم إلغاء جميع المهام النشطة."
+                : $"⚠ تعذر إلغاء {failed} من {active.Count} مهمة.";
 
             RefreshTasks();
         }
 
         private void RefreshButton_Click(object sender, RoutedEventArgs e)
         {
-            RefreshTasks();
-
-            StatusText.Text = "🔄 تم تحديث قائمة المهام.";
+            if (RefreshTasks())
+                StatusText.Text = "🔄 تم تحديث قائمة المهام.";
         }
 
         private void StatusFilterComboBox_SelectionChanged(

@@ -510,7 +510,8 @@ namespace FenbeRo.Core.Updates
                 // Ignore UI failures.
             }
 
-            if (policy.ForceUpdate)
+            // A version below the server's minimum is as mandatory as a forced update.
+            if (policy.ForceUpdate || currentVersion < ParseVersion(policy.MinimumVersion))
             {
                 try
                 {
