@@ -51,6 +51,43 @@ public sealed class ExtractedDataStorageTests : LocalDataFolder
     }
 
     [Fact]
+    public async Task Stores_AFileThatCannotBeRead_IsNotOverwrittenByASave()
+    {
+        var accounts = new FacebookAccountStorageService();
+        var session = new FacebookSessionService(accounts);
+        var saves = new (string File, Func<Task> Save)[]
+        {
+            ("Accounts.json", () => accounts.AddAsync("A")),
+            ("People/People.json", () => new FacebookPersonStorageService().SaveManyAsync(new List<FacebookPerson> { new() { Name = "A", FacebookId = "1" } })),
+            ("Interactions/Interactions.json", () => new FacebookInteractionStorageService().SaveManyAsync(new List<FacebookPostInteraction> { new() { PostUrl = "p", UserId = "1" } })),
+            ("GroupAnalysis/GroupAnalysis.json", () => new FacebookGroupAnalysisService(session).SaveAsync(new FacebookGroupAnalysisResult { Url = "https://fb/groups/1" })),
+            ("PageAnalysis/PageAnalysis.json", () => new FacebookPageAnalysisService(session).SaveAsync(new FacebookPageAnalysisResult { Url = "https://fb/p" }))
+        };
+
+        foreach (var (file, save) in saves)
+        {
+            string path = Path.Combine(DataFolder, "FenbeRo", "FacebookData", file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            await File.WriteAllTextAsync(path, "[{\"Name\": \"kept\"");
+
+            await Assert.ThrowsAnyAsync<Exception>(save);
+            Assert.Equal("[{\"Name\": \"kept\"", await File.ReadAllTextAsync(path));
+        }
+    }
+
+    [Fact]
+    public async Task PageAnalyses_OfPagesAddressedByNumber_AreKeptApart()
+    {
+        var service = new FacebookPageAnalysisService(new FacebookSessionService(new FacebookAccountStorageService()));
+
+        await service.SaveAsync(new FacebookPageAnalysisResult { PageName = "One", Url = "https://www.facebook.com/profile.php?id=1" });
+        await service.SaveAsync(new FacebookPageAnalysisResult { PageName = "Two", Url = "https://www.facebook.com/profile.php?id=2&ref=x" });
+
+        Assert.Equal(2, (await service.LoadAllAsync()).Count);
+        Assert.Equal("One", (await service.GetLatestAsync("https://www.facebook.com/profile.php?id=1&ref=y"))!.PageName);
+    }
+
+    [Fact]
     public async Task ExtractedGroups_LandInTheCategoryFilesTheirPropertiesSay()
     {
         var storage = new FacebookGroupExtractionStorageService();

@@ -4,7 +4,7 @@
  * writes go through one semaphore, and every change loads the whole list, edits it in memory and
  * writes it all back. At most one account is marked current: adding the first account, deleting
  * the current one and SetCurrentAsync keep that flag in place. Write failures reach the caller,
- * while read failures give an empty list.
+ * and so do read failures during a change, while LoadAllAsync turns them into an empty list.
  */
 using FenbeRo.Platforms.Facebook.Models;
 using System.IO;
@@ -71,7 +71,7 @@ namespace FenbeRo.Platforms.Facebook.Services
             await _lock.WaitAsync();
             try
             {
-                return await ReadInternalAsync();
+                return await ReadInternalAsync(forSave: false);
             }
             finally
             {
@@ -477,10 +477,11 @@ namespace FenbeRo.Platforms.Facebook.Services
         #region Private Helpers
 
         /// <summary>
-        /// Any failure, such as a missing file, blank text or bad JSON, gives an empty list, and
-        /// callers cannot tell this apart from having no accounts.
+        /// A missing file or blank text gives an empty list. Any other failure, such as bad JSON,
+        /// also gives an empty list to a reader, but is thrown to a caller that saves, so its
+        /// write cannot replace the stored accounts with an empty list.
         /// </summary>
-        private async Task<List<FacebookAccount>> ReadInternalAsync()
+        private async Task<List<FacebookAccount>> ReadInternalAsync(bool forSave = true)
         {
             try
             {
@@ -502,7 +503,7 @@ namespace FenbeRo.Platforms.Facebook.Services
                             _options)
                     ?? new List<FacebookAccount>();
             }
-            catch
+            catch when (!forSave)
             {
                 return new List<FacebookAccount>();
             }

@@ -180,7 +180,7 @@ namespace FenbeRo.Platforms.Facebook.Services
                     nameof(result));
 
             var all =
-                await LoadAllAsync();
+                await LoadAllAsync(forSave: true);
 
             var key =
                 BuildKey(result);
@@ -230,10 +230,10 @@ namespace FenbeRo.Platforms.Facebook.Services
 
         /// <summary>
         /// A missing file, a blank file, JSON that parses to null, or any exception while reading
-        /// or parsing all give an empty list. Callers never get null and never see an exception
-        /// from here.
+        /// or parsing all give an empty list. Callers never get null, and only a caller that saves
+        /// (forSave) sees an exception from here, so it cannot overwrite the stored list.
         /// </summary>
-        public async Task<List<FacebookGroupAnalysisResult>> LoadAllAsync()
+        public async Task<List<FacebookGroupAnalysisResult>> LoadAllAsync(bool forSave = false)
         {
 
             try
@@ -269,7 +269,7 @@ namespace FenbeRo.Platforms.Facebook.Services
                     new();
 
             }
-            catch
+            catch when (!forSave)
             {
 
                 return new();
@@ -341,7 +341,7 @@ namespace FenbeRo.Platforms.Facebook.Services
             }
 
             var all =
-                await LoadAllAsync();
+                await LoadAllAsync(forSave: true);
 
             all.RemoveAll(
                 x =>

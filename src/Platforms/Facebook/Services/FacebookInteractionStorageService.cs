@@ -3,7 +3,8 @@
  * most recent entries. Every public method takes the same single-slot semaphore, and SaveManyAsync
  * does its read, merge and write inside it, so concurrent saves on one instance can't drop each
  * other's entries. ReadAllAsync is the unlocked reader shared by LoadAllAsync and SaveManyAsync,
- * and it treats a missing, blank or unreadable file as empty.
+ * and it treats a missing, blank or unreadable file as empty; for SaveManyAsync only a missing or
+ * blank one, so an unreadable file is never overwritten.
  */
 using System.IO;
 using System.Linq;
@@ -69,7 +70,7 @@ namespace FenbeRo.Platforms.Facebook.Services
         /// Callers must already hold _lock; SemaphoreSlim isn't reentrant, so taking it here would
         /// deadlock SaveManyAsync, which calls this while holding it.
         /// </summary>
-        private async Task<List<FacebookPostInteraction>> ReadAllAsync()
+        private async Task<List<FacebookPostInteraction>> ReadAllAsync(bool forSave = false)
         {
             try
             {
@@ -91,9 +92,10 @@ namespace FenbeRo.Platforms.Facebook.Services
                         _jsonOptions)
                     ?? new();
             }
-            catch
+            catch when (!forSave)
             {
-                // Parse and I/O failures return an empty list instead of throwing.
+                // Parse and I/O failures return an empty list instead of throwing, except to a
+                // caller that saves, which would overwrite the stored interactions with it.
                 return new();
             }
         }
@@ -117,7 +119,7 @@ namespace FenbeRo.Platforms.Facebook.Services
 
             try
             {
-                var current = await ReadAllAsync();
+                var current = await ReadAllAsync(forSave: true);
 
                 var added = 0;
 

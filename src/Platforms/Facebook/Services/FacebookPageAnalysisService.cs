@@ -121,7 +121,7 @@ namespace FenbeRo.Platforms.Facebook.Services
                 throw new ArgumentNullException(nameof(result));
             }
 
-            var all = await LoadAllAsync();
+            var all = await LoadAllAsync(forSave: true);
 
             var key = BuildKey(result);
 
@@ -153,7 +153,7 @@ namespace FenbeRo.Platforms.Facebook.Services
         }
 
         public async Task<List<FacebookPageAnalysisResult>>
-            LoadAllAsync()
+            LoadAllAsync(bool forSave = false)
         {
             try
             {
@@ -175,9 +175,10 @@ namespace FenbeRo.Platforms.Facebook.Services
                     _jsonOptions)
                     ?? new List<FacebookPageAnalysisResult>();
             }
-            catch
+            catch when (!forSave)
             {
-                // A missing, blank or unreadable file gives an empty list, as does JSON null.
+                // A missing, blank or unreadable file gives an empty list, as does JSON null; a
+                // caller that saves gets the read error instead, so it cannot overwrite the file.
                 return new List<FacebookPageAnalysisResult>();
             }
         }
@@ -217,7 +218,7 @@ namespace FenbeRo.Platforms.Facebook.Services
                 return;
             }
 
-            var all = await LoadAllAsync();
+            var all = await LoadAllAsync(forSave: true);
 
             // Removes every record with that exact, case-sensitive Id and writes the file in
             // place; an unknown id rewrites the list unchanged.
@@ -237,8 +238,8 @@ namespace FenbeRo.Platforms.Facebook.Services
             // posts, and returns everything through JSON.stringify, so a JSON string comes back
             // rather than an object. parseCount tries its four patterns in order and drops commas
             // and dots before parseInt: "12,345 followers" gives 12345, and "1.234" reads as 1234.
-            // FollowersCount falls back to the whole body text when no followers link text is
-            // found; LikesCount has no fallback. FacebookId, ContactText and post authors, links
+            // FollowersCount tries only the two followers patterns, and falls back to the whole
+            // body text when no followers link text is found; LikesCount has no fallback. FacebookId, ContactText and post authors, links
             // and dates are always empty.
             return @"(() => {
 
@@ -320,7 +321,7 @@ namespace FenbeRo.Platforms.Facebook.Services
     }
 
 
-    function parseCount(text) {
+    function parseCount(text, followersOnly) {
 
         if (!text)
             return null;
@@ -339,7 +340,7 @@ namespace FenbeRo.Platforms.Facebook.Services
         ];
 
 
-        for (const pattern of patterns) {
+        for (const pattern of followersOnly ? [patterns[0], patterns[2]] : patterns) {
 
             const match =
                 text.match(pattern);
@@ -460,7 +461,8 @@ namespace FenbeRo.Platforms.Facebook.Services
         FollowersCount:
             parseCount(
                 followersText ||
-                bodyText
+                bodyText,
+                true
             ),
 
         LikesText:
@@ -578,10 +580,14 @@ namespace FenbeRo.Platforms.Facebook.Services
                     url,
                     UriKind.Absolute);
 
+                // Pages addressed by number keep their id parameter, so each has its own key.
+                var id = System.Web.HttpUtility.ParseQueryString(uri.Query)["id"];
+
                 return uri
                     .GetLeftPart(
                         UriPartial.Path)
-                    .TrimEnd('/');
+                    .TrimEnd('/') +
+                    (string.IsNullOrWhiteSpace(id) ? "" : "?id=" + id);
             }
             catch
             {

@@ -64,10 +64,11 @@ public sealed class FacebookPersonStorageService
     }
 
     /// <summary>
-    /// The caller must already hold _lock. A missing, blank, unreadable or malformed file gives an
-    /// empty list and never an exception.
+    /// The caller must already hold _lock. A missing or blank file gives an empty list; so does an
+    /// unreadable or malformed one, except for a caller that saves, which gets the exception
+    /// instead of overwriting the stored people.
     /// </summary>
-    private async Task<List<FacebookPerson>> LoadAllUnlockedAsync()
+    private async Task<List<FacebookPerson>> LoadAllUnlockedAsync(bool forSave = false)
     {
         try
         {
@@ -78,7 +79,7 @@ public sealed class FacebookPersonStorageService
             return JsonSerializer.Deserialize<List<FacebookPerson>>(json, _jsonOptions)
                    ?? new List<FacebookPerson>();
         }
-        catch
+        catch when (!forSave)
         {
             return new List<FacebookPerson>();
         }
@@ -92,7 +93,7 @@ public sealed class FacebookPersonStorageService
         await _lock.WaitAsync();
         try
         {
-            var all = await LoadAllUnlockedAsync();
+            var all = await LoadAllUnlockedAsync(forSave: true);
             var added = 0;
 
             foreach (var item in items)
@@ -137,7 +138,7 @@ public sealed class FacebookPersonStorageService
         await _lock.WaitAsync();
         try
         {
-            var all = await LoadAllUnlockedAsync();
+            var all = await LoadAllUnlockedAsync(forSave: true);
             // If no stored entry has this Id, the list is still written back, with no change.
             var index = all.FindIndex(x => x.Id == person.Id);
             if (index >= 0)

@@ -125,9 +125,9 @@ public sealed class FacebookPeopleExtractorWindow : Window
         }
 
         // The limit is clamped to 10..2000 before it reaches the extractor, so "5" becomes 10 and
-        // "5000" becomes 2000.
-        var maxCount = 200;
-        int.TryParse(_maxBox.Text, out maxCount);
+        // "5000" becomes 2000; an empty or non-numeric box keeps 200.
+        if (!int.TryParse(_maxBox.Text, out var maxCount))
+            maxCount = 200;
         if (maxCount < 10)
             maxCount = 10;
         if (maxCount > 2000)
@@ -175,9 +175,16 @@ public sealed class FacebookPeopleExtractorWindow : Window
 
         // The storage service receives the whole list and returns the count it reports as newly
         // saved, and both the status line and the message show that number.
-        var saved = await _storage.SaveManyAsync(_results);
-        _status.Text = $"تم حفظ {saved} شخص جديد.";
-        MessageBox.Show($"تم حفظ {saved} شخص جديد.\n(المكرر تم تجاوزه)", "حفظ", MessageBoxButton.OK, MessageBoxImage.Information);
+        try
+        {
+            var saved = await _storage.SaveManyAsync(_results);
+            _status.Text = $"تم حفظ {saved} شخص جديد.";
+            MessageBox.Show($"تم حفظ {saved} شخص جديد.\n(المكرر تم تجاوزه)", "حفظ", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "حفظ", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void Export_Click(object sender, RoutedEventArgs e)
@@ -216,8 +223,17 @@ public sealed class FacebookPeopleExtractorWindow : Window
         }
 
         // A UTF-8 byte order mark is written so spreadsheet programs detect the encoding of
-        // non-Latin names.
-        File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+        // non-Latin names. A file that is locked or read-only is reported instead of written.
+        try
+        {
+            File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "تصدير", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
         MessageBox.Show("تم التصدير بنجاح.", "تصدير", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 }

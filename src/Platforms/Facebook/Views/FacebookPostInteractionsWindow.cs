@@ -33,6 +33,10 @@ public sealed class FacebookPostInteractionsWindow : Window
     /// Shared by the grid, Save and Export; each run replaces it and never appends to it.
     /// </summary>
     private List<FacebookPostInteraction> _results = [];
+    /// <summary>
+    /// True while a run drives the browser, so another mode button waits for it to end.
+    /// </summary>
+    private bool _running;
 
     public FacebookPostInteractionsWindow(FacebookSessionService session)
     {
@@ -60,9 +64,16 @@ public sealed class FacebookPostInteractionsWindow : Window
         // storage service returns is still reported.
         bottom.Children.Add(MakeBtnAsync("💾 حفظ", async () =>
         {
-            var saved = await _storage.SaveManyAsync(_results);
-            _status.Text = $"تم حفظ {saved} عميل جديد.";
-            MessageBox.Show($"تم حفظ {saved} عميل جديد.", "حفظ", MessageBoxButton.OK, MessageBoxImage.Information);
+            try
+            {
+                var saved = await _storage.SaveManyAsync(_results);
+                _status.Text = $"تم حفظ {saved} عميل جديد.";
+                MessageBox.Show($"تم حفظ {saved} عميل جديد.", "حفظ", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "حفظ", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }));
         bottom.Children.Add(MakeBtnAction("📤 تصدير CSV", () => Export()));
         bottom.Children.Add(MakeBtnAction("إغلاق", () => Close()));
@@ -112,26 +123,44 @@ public sealed class FacebookPostInteractionsWindow : Window
             return;
         }
 
+        if (_running)
+            return;
+
+        _running = true;
         _status.Text = "جاري الاستخراج...";
-        var extractor = new FacebookPostInteractionsExtractor(_session.CurrentWebView);
 
-        // Without a current account, the id and name fall back to empty strings, which are still
-        // passed to the extractor.
-        var accountId = _session.CurrentAccount?.Id ?? "";
-        var accountName = _session.CurrentAccount?.Name ?? "";
-
-        // Each mode has its own upper limit: 200 for comments only, and 500 for reactions only and
-        // for everything together.
-        _results = mode switch
+        try
         {
-            "comments" => await extractor.ExtractCommentsOnlyAsync(url, accountId, accountName, 200),
-            "reactions" => await extractor.ExtractReactionsOnlyAsync(url, accountId, accountName, 500),
-            _ => await extractor.ExtractAllAsync(url, accountId, accountName, 500)
-        };
+            var extractor = new FacebookPostInteractionsExtractor(_session.CurrentWebView);
 
-        // The grid is rebound to the new list so its generated columns show the fresh rows.
-        _grid.ItemsSource = _results;
-        _status.Text = $"تم استخراج {_results.Count} تفاعل.";
+            // Without a current account, the id and name fall back to empty strings, which are
+            // still passed to the extractor.
+            var accountId = _session.CurrentAccount?.Id ?? "";
+            var accountName = _session.CurrentAccount?.Name ?? "";
+
+            // Each mode has its own upper limit: 200 for comments only, and 500 for reactions only
+            // and for everything together.
+            _results = mode switch
+            {
+                "comments" => await extractor.ExtractCommentsOnlyAsync(url, accountId, accountName, 200),
+                "reactions" => await extractor.ExtractReactionsOnlyAsync(url, accountId, accountName, 500),
+                _ => await extractor.ExtractAllAsync(url, accountId, accountName, 500)
+            };
+
+            // The grid is rebound to the new list so its generated columns show the fresh rows.
+            _grid.ItemsSource = _results;
+            _status.Text = $"تم استخراج {_results.Count} تفاعل.";
+        }
+        catch (Exception ex)
+        {
+            // _results keeps the previous list, because it is replaced only after the await.
+            _status.Text = "فشل الاستخراج.";
+            MessageBox.Show(ex.Message, "استخراج", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            _running = false;
+        }
     }
 
     private void Export()
@@ -164,8 +193,18 @@ public sealed class FacebookPostInteractionsWindow : Window
                 $"\"{r.UserProfileUrl?.Replace("\"", "\"\"") ?? ""}\""));
         }
 
-        // A byte order mark is written first so spreadsheet programs read the file as UTF-8.
-        File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+        // A byte order mark is written first so spreadsheet programs read the file as UTF-8. A
+        // file that is locked or read-only is reported instead of written.
+        try
+        {
+            File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "تصدير", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
         MessageBox.Show("تم التصدير بنجاح.", "تصدير", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 }

@@ -54,6 +54,11 @@ namespace FenbeRo.Platforms.Facebook.Views
 
         // المنشورات المحفوظة
         private readonly List<SavedPost> _savedPosts = new();
+        /// <summary>
+        /// Set when the saved-posts file exists but could not be read, so no save replaces it with
+        /// the empty list.
+        /// </summary>
+        private bool _savedPostsUnreadable;
 
         /// <summary>
         /// True while a publishing run owns the window. PublishButton_Click returns at once while
@@ -245,8 +250,8 @@ namespace FenbeRo.Platforms.Facebook.Views
 
         /// <summary>
         /// Reloads saved posts from disk, starting from an empty list. A missing or blank file
-        /// leaves the list empty. A read or parse error is only logged, so the window still opens,
-        /// with no saved posts.
+        /// leaves the list empty. A read or parse error is logged and marks the file unreadable, so
+        /// the window still opens, with no saved posts, and no save overwrites the file.
         /// </summary>
         private async Task LoadSavedPostsAsync()
         {
@@ -286,16 +291,21 @@ namespace FenbeRo.Platforms.Facebook.Views
             }
             catch (Exception ex)
             {
+                _savedPostsUnreadable = true;
                 DebugLog("Failed to load saved Facebook posts: " + ex);
             }
         }
 
         /// <summary>
         /// Writes the whole list back as indented JSON, replacing the file. Write errors are not
-        /// caught here; the save and delete handlers catch them and show a message.
+        /// caught here; the save and delete handlers catch them and show a message, as they do
+        /// the refusal to replace a file that could not be read.
         /// </summary>
         private async Task SaveSavedPostsAsync()
         {
+            if (_savedPostsUnreadable)
+                throw new IOException("تعذر قراءة ملف المنشورات المحفوظة، لذلك لم يتم استبداله.");
+
             var directory = Path.GetDirectoryName(SavedPostsFilePath);
             if (string.IsNullOrWhiteSpace(directory))
                 return;
@@ -831,6 +841,10 @@ namespace FenbeRo.Platforms.Facebook.Views
 
             FacebookTaskState taskState;
 
+            // Set before the task is created, so a second click while it is created and updated
+            // returns at the check above.
+            _publishing = true;
+
             try
             {
                 taskState = await _taskManager.CreateAsync(
@@ -895,6 +909,7 @@ namespace FenbeRo.Platforms.Facebook.Views
             }
             catch (Exception ex)
             {
+                _publishing = false;
                 MessageBox.Show(
                     "تعذر إنشاء مهمة النشر.\n\n" + ex.Message,
                     "النشر",
