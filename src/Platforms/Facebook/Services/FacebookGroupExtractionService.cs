@@ -174,6 +174,10 @@ namespace FenbeRo.Platforms.Facebook.Services
                     groups.Add(group);
                 }
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch
             {
                 // تجاهل النتائج التالفة
@@ -1107,7 +1111,6 @@ namespace FenbeRo.Platforms.Facebook.Services
             'request to join',
             'request join',
             'join this group',
-            'join',
 
             'انضم إلى المجموعة',
             'انضمام إلى المجموعة',

@@ -199,7 +199,7 @@ namespace FenbeRo.Platforms.Facebook.Services
             if (seen[url]) continue;
             seen[url] = true;
 
-            var idm = href.match(/id=(\d+)/) || href.match(/\/(\d{8,})/);
+            var idm = (isProfileId && href.match(/[?&]id=(\d+)/)) || p.match(/\/(\d{8,})/);
 
             out.push({ Id: idm ? idm[1] : '', Name: name, Url: url });
         } catch (e) {}

@@ -170,10 +170,10 @@ namespace FenbeRo.Platforms.Facebook.Services
             // Comments come first, from role=comment or comment pagelets: the author is the first
             // user, profile.php or role=link anchor, the text is the first dir=auto element, and
             // items with neither name nor text are dropped. getProfileFromLink takes the id only
-            // from an id= query and strips the query from the URL, so /profile.php?id=12345 gives
-            // url ending /profile.php and id 12345. Reactions come from elements whose aria-label
-            // holds reacted or Like, typed by the first of love, haha, wow, sad or angry found in
-            // the lowercased label, otherwise Like.
+            // from an id= query and strips the rest of the query from the URL, so
+            // /profile.php?id=12345&ref=x gives url ending /profile.php?id=12345 and id 12345.
+            // Reactions come from elements whose aria-label holds reacted or Like, typed by the
+            // first of love, haha, wow, sad or angry found in the lowercased label, otherwise Like.
             return $@"
         (function() {{
             var max = {max};
@@ -198,7 +198,7 @@ namespace FenbeRo.Platforms.Facebook.Services
                 var name = clean(el.getAttribute('aria-label')) || 
                           clean(el.textContent) || '';
                 
-                return {{ id: id, url: href.split('?')[0], name: name }};
+                return {{ id: id, url: href.split('?')[0] + (id ? '?id=' + id : ''), name: name }};
             }}
             
             // 1. استخراج التعليقات

@@ -123,10 +123,12 @@ public sealed class FacebookPublisherService
                 // A document-created script runs in every later document of this CoreWebView2. A
                 // window flag makes it a no-op if it runs twice in one document. It then makes
                 // onbeforeunload ignore assignments, and wraps addEventListener once (marked on
-                // the prototype) to drop beforeunload listeners added to window. It also adds a
-                // capturing listener that stops the event, and overrides returnValue on the event
-                // prototype when that property is configurable. Every part sits in its own try so
-                // one failing patch does not stop the rest.
+                // the prototype) to drop beforeunload listeners added to window. Through the
+                // unwrapped addEventListener it also adds a capturing listener that stops the
+                // event's other listeners and leaves returnValue empty, since cancelling the event
+                // or a non-empty returnValue asks for the leave prompt, and overrides returnValue
+                // on the event prototype when that property is configurable. Every part sits in
+                // its own try so one failing patch does not stop the rest.
                 const string startupScript = """
                 (() => {
                     try {
@@ -137,6 +139,9 @@ public sealed class FacebookPublisherService
                             return;
 
                         window[BLOCK_KEY] = true;
+
+                        const originalAdd =
+                            EventTarget.prototype.addEventListener;
 
                         try {
                             Object.defineProperty(
@@ -156,9 +161,6 @@ public sealed class FacebookPublisherService
                         } catch (_) {}
 
                         try {
-                            const originalAdd =
-                                EventTarget.prototype.addEventListener;
-
                             if (!EventTarget.prototype.__EG_FB_ADD_PATCHED__) {
 
                                 EventTarget.prototype.addEventListener =
@@ -192,7 +194,8 @@ public sealed class FacebookPublisherService
 
                         try {
 
-                            window.addEventListener(
+                            originalAdd.call(
+                                window,
                                 'beforeunload',
                                 function (event) {
 
@@ -200,9 +203,7 @@ public sealed class FacebookPublisherService
 
                                         event.stopImmediatePropagation();
 
-                                        event.preventDefault();
-
-                                        event.returnValue = null;
+                                        event.returnValue = '';
 
                                     } catch (_) {}
 
@@ -265,9 +266,9 @@ public sealed class FacebookPublisherService
             }
 
             // Patches the current document immediately: it clears any assigned onbeforeunload and
-            // adds a capturing listener that cancels the event. Handlers the page added earlier
-            // with addEventListener are not removed; the capturing listener stops them from
-            // running.
+            // adds a capturing listener that stops the event without cancelling it. Handlers the
+            // page added earlier with addEventListener are not removed; the capturing listener
+            // stops them from running.
             const string script = """
                 (() => {
 
@@ -285,9 +286,7 @@ public sealed class FacebookPublisherService
 
                                     event.stopImmediatePropagation();
 
-                                    event.preventDefault();
-
-                                    event.returnValue = null;
+                                    event.returnValue = '';
 
                                 } catch (_) {}
 

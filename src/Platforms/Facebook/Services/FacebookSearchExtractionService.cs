@@ -301,8 +301,8 @@ namespace FenbeRo.Platforms.Facebook.Services
 
         /// <summary>
         /// Checks are plain substring tests in a fixed order: '/groups/' wins over '/pages/', so a
-        /// URL holding both becomes Group; a profile.php link with requested Group or All returns
-        /// Unknown and is dropped by the caller.
+        /// URL holding both becomes Group; a profile.php link is a Page for requested Page or All,
+        /// and with requested Group returns Unknown and is dropped by the caller.
         /// </summary>
         private static FacebookSearchType DetectType(
             string url,
@@ -327,7 +327,7 @@ namespace FenbeRo.Platforms.Facebook.Services
             if (lower.Contains("/profile.php"))
             {
                 if (requestedType == FacebookSearchType.Page ||
-                    requestedType == FacebookSearchType.Page)
+                    requestedType == FacebookSearchType.All)
                 {
                     return FacebookSearchType.Page;
                 }

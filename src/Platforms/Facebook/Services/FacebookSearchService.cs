@@ -229,6 +229,7 @@ namespace FenbeRo.Platforms.Facebook.Services
     }
 
     var badGroups = ['feed','discover','member','members','search','categories','about','events'];
+    var badPages = ['watch','video','videos','reel','reels','marketplace','gaming','friends','messages','notifications','bookmarks','saved','memories','events','groups','stories'];
 
     var links = document.querySelectorAll('a[href]');
     for (var i = 0; i < links.length; i++) {
@@ -251,7 +252,7 @@ namespace FenbeRo.Platforms.Facebook.Services
             else if (p.indexOf('/pages/') === 0 || p.indexOf('page.php') !== -1) {
                 type = 'Page';
             }
-            else if (/^\/[^\/]+$/.test(p) && p.indexOf('.php') === -1) {
+            else if (/^\/[^\/]+$/.test(p) && p.indexOf('.php') === -1 && badPages.indexOf(p.slice(1).toLowerCase()) === -1) {
                 type = 'Page';
             }
             else continue;
