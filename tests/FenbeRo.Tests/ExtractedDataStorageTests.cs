@@ -1,5 +1,6 @@
 /*
- * The stores of extracted people, post interactions and groups.
+ * The stores of extracted people, post interactions and groups, and how every list store treats a
+ * file it cannot read.
  */
 using FenbeRo.Platforms.Facebook.Models;
 using FenbeRo.Platforms.Facebook.Services;
@@ -58,6 +59,7 @@ public sealed class ExtractedDataStorageTests : LocalDataFolder
         var saves = new (string File, Func<Task> Save)[]
         {
             ("Accounts.json", () => accounts.AddAsync("A")),
+            ("Targets/Targets.json", () => new FacebookTargetStorageService().AddOrUpdateAsync(new FacebookTarget { Name = "T", Url = "https://fb/t" })),
             ("People/People.json", () => new FacebookPersonStorageService().SaveManyAsync(new List<FacebookPerson> { new() { Name = "A", FacebookId = "1" } })),
             ("Interactions/Interactions.json", () => new FacebookInteractionStorageService().SaveManyAsync(new List<FacebookPostInteraction> { new() { PostUrl = "p", UserId = "1" } })),
             ("GroupAnalysis/GroupAnalysis.json", () => new FacebookGroupAnalysisService(session).SaveAsync(new FacebookGroupAnalysisResult { Url = "https://fb/groups/1" })),

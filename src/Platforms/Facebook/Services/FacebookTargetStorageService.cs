@@ -62,7 +62,7 @@ public sealed class FacebookTargetStorageService
         await _lock.WaitAsync();
         try
         {
-            var all = await LoadAllUnlockedAsync();
+            var all = await LoadAllUnlockedAsync(forSave: true);
 
             var index = string.IsNullOrWhiteSpace(target.Id)
                 ? -1
@@ -107,7 +107,7 @@ public sealed class FacebookTargetStorageService
         await _lock.WaitAsync();
         try
         {
-            var all = await LoadAllUnlockedAsync();
+            var all = await LoadAllUnlockedAsync(forSave: true);
             var removed = all.RemoveAll(x => x.Id == id && x.Type == type);
 
             if (removed > 0)
@@ -135,9 +135,11 @@ public sealed class FacebookTargetStorageService
     }
 
     /// <summary>
-    /// The caller must already hold _lock. A missing, blank or malformed file gives an empty list.
+    /// The caller must already hold _lock. A missing or blank file gives an empty list; so does a
+    /// malformed one, except for a caller that saves, which gets the exception instead of
+    /// overwriting the stored targets.
     /// </summary>
-    private async Task<List<FacebookTarget>> LoadAllUnlockedAsync()
+    private async Task<List<FacebookTarget>> LoadAllUnlockedAsync(bool forSave = false)
     {
         try
         {
@@ -148,7 +150,7 @@ public sealed class FacebookTargetStorageService
             return JsonSerializer.Deserialize<List<FacebookTarget>>(json, _jsonOptions)
                    ?? new List<FacebookTarget>();
         }
-        catch
+        catch when (!forSave)
         {
             return new List<FacebookTarget>();
         }
