@@ -161,7 +161,7 @@ public sealed class PublishingServiceTests : LocalDataFolder
         };
 
         worker.Start();
-        await polling.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(await polling.WaitAsync(TimeSpan.FromSeconds(5)));
         var stopping = worker.StopAsync();
         worker.Start();
         release.Set();
