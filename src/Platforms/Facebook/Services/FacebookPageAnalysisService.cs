@@ -239,8 +239,8 @@ namespace FenbeRo.Platforms.Facebook.Services
             // rather than an object. parseCount tries its four patterns in order and drops commas
             // and dots before parseInt: "12,345 followers" gives 12345, and "1.234" reads as 1234.
             // FollowersCount tries only the two followers patterns, and falls back to the whole
-            // body text when no followers link text is found; LikesCount has no fallback. FacebookId, ContactText and post authors, links
-            // and dates are always empty.
+            // body text when no followers link text is found; LikesCount has no fallback.
+            // FacebookId, ContactText and post authors, links and dates are always empty.
             return @"(() => {
 
     function clean(value) {

@@ -34,7 +34,7 @@ public sealed class FacebookPostInteractionsWindow : Window
     /// </summary>
     private List<FacebookPostInteraction> _results = [];
     /// <summary>
-    /// True while a run drives the browser, so another mode button waits for it to end.
+    /// True while a run drives the browser, so a mode button clicked meanwhile does nothing.
     /// </summary>
     private bool _running;
 
