@@ -622,7 +622,7 @@ namespace FenbeRo
 
                 // Unparsable text falls back to 30 seconds; every value is clamped to 30–1800, so
                 // a min of 10 becomes 30 and a max of 5000 becomes 1800.
-                int intervalSeconds = ClampInterval(int.TryParse(IntervalTextBox.Text, out var socialValue) ? socialValue : 30);
+                int intervalSeconds = ClampInterval(int.TryParse(IntervalTextBox.Text, out var typedInterval) ? typedInterval : 30);
                 bool randomInterval = RandomIntervalCheckBox.IsChecked == true;
                 int randomMin = ClampInterval(int.TryParse(RandomMinTextBox.Text, out var min) ? min : 30);
                 int randomMax = ClampInterval(int.TryParse(RandomMaxTextBox.Text, out var max) ? max : 1800);

@@ -29,7 +29,7 @@ namespace FenbeRo.Core.Tasks
             _pauseEvent.Set();
         }
 
-        public void ThrowIfPaused(CancellationToken cancellationToken)
+        public void WaitIfPaused(CancellationToken cancellationToken)
         {
             ThrowIfDisposed();
             // Blocks the calling thread until the gate opens. Cancelling the token makes the wait
