@@ -8,7 +8,6 @@
 using FenbeRo.Core.Remote;
 using System;
 using System.Windows;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace FenbeRo.Authentication
 {
@@ -29,7 +28,7 @@ namespace FenbeRo.Authentication
             await LoginAsync();
         }
 
-        private async System.Threading.Tasks.Task LoginAsync()
+        private async Task LoginAsync()
         {
             string username = UsernameTextBox.Text.Trim();
             string password = PasswordBox.Password;

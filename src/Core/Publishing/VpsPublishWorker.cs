@@ -437,7 +437,7 @@ namespace FenbeRo.Core.Publishing
 
                 // Created before the try so the finally can delete whatever was downloaded,
                 // whether publishing returns true, false or throws.
-                var imagePaths = new System.Collections.Generic.List<string>();
+                var imagePaths = new List<string>();
 
                 try
                 {
@@ -537,8 +537,7 @@ namespace FenbeRo.Core.Publishing
                 // stored "042" does not match 42.
                 var requestedId = requestedAccountId.Value.ToString();
 
-                var requestedAccount = System.Linq.Enumerable.FirstOrDefault(
-                    accounts,
+                var requestedAccount = accounts.FirstOrDefault(
                     x =>
                         x.IsActive &&
                         string.Equals(
@@ -552,8 +551,7 @@ namespace FenbeRo.Core.Publishing
                 }
             }
 
-            var currentAccount = System.Linq.Enumerable.FirstOrDefault(
-                accounts,
+            var currentAccount = accounts.FirstOrDefault(
                 x => x.IsActive && x.IsCurrent);
 
             if (currentAccount != null)
@@ -561,8 +559,7 @@ namespace FenbeRo.Core.Publishing
                 return currentAccount;
             }
 
-            return System.Linq.Enumerable.FirstOrDefault(
-                accounts,
+            return accounts.FirstOrDefault(
                 x => x.IsActive);
         }
 
@@ -655,7 +652,7 @@ namespace FenbeRo.Core.Publishing
         private async Task<bool> PublishOnFacebookAsync(
             string groupUrl,
             string content,
-            System.Collections.Generic.List<string> imagePaths,
+            List<string> imagePaths,
             CancellationToken cancellationToken)
         {
             // Publishing also runs on the dispatcher; result is set inside the lambda and read
