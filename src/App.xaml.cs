@@ -4,10 +4,7 @@
  * process-wide properties: IsLoggedIn needs both a non-blank Token and a User, Set stores both,
  * and Clear resets both to null.
  */
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using Velopack;
 
 namespace FenbeRo

@@ -9,8 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using WpfApplication = System.Windows.Application;
-using WpfOrientation = System.Windows.Controls.Orientation;
 
 namespace FenbeRo;
 

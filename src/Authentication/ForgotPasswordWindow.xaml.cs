@@ -9,7 +9,6 @@ using FenbeRo.Core.Remote;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace FenbeRo.Authentication
 {
