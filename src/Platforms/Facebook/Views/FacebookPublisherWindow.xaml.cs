@@ -956,9 +956,9 @@ namespace FenbeRo.Platforms.Facebook.Views
         /// yields a task of a task, so it is awaited twice to wait for the whole loop.
         /// </summary>
         private async Task ExecutePublishingTaskAsync(
-    FacebookTaskState state,
-    PauseController pauseController,
-    CancellationToken cancellationToken)
+            FacebookTaskState state,
+            PauseController pauseController,
+            CancellationToken cancellationToken)
         {
             await await Dispatcher.InvokeAsync(async () =>
             {
@@ -976,11 +976,10 @@ namespace FenbeRo.Platforms.Facebook.Views
         /// counted and skipped. Cancellation, or an error outside a target's publish, is recorded
         /// in the task and rethrown.
         /// </summary>
-        private async Task ExecutePublishingLoopAsync(FacebookTaskState state,PauseController pauseController,CancellationToken cancellationToken)
+        private async Task ExecutePublishingLoopAsync(FacebookTaskState state, PauseController pauseController, CancellationToken cancellationToken)
         {
             // A missing or unparsable TargetIndex counts as 0, and a negative one is raised to 0.
-            int storedStartIndex = GetIntFromTaskData(state, "TargetIndex", 0);
-            int startIndex = storedStartIndex;
+            int startIndex = GetIntFromTaskData(state, "TargetIndex", 0);
 
             if (startIndex < 0)
                 startIndex = 0;
@@ -1268,7 +1267,7 @@ namespace FenbeRo.Platforms.Facebook.Views
             }
             finally
             {
-                // ✅ إذا تم إغلاق النافذة أثناء النشر (_windowClosing = true)
+                // إذا تم إغلاق النافذة أثناء النشر (_windowClosing = true)
                 // فهذا يعني أن الـDispatcher/UI أصبح غير صالح ولا ينبغي لمس عناصر الواجهة.
                 // لذلك نعيد ضبط حالة النشر ونزر النشر فقط إذا كانت النافذة ما زالت مفتوحة.
                 if (!_windowClosing)
