@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using FenbeRo.Core;
 using FenbeRo.Platforms.Facebook.Models;
 using FenbeRo.Platforms.Facebook.Services;
 
@@ -14,7 +13,7 @@ namespace FenbeRo.Platforms.Facebook.Views
         private readonly FacebookTargetStorageService _storage;
         private readonly FacebookSessionService? _session;
 
-        private System.Collections.Generic.List<FacebookTarget> _allTargets = new();
+        private List<FacebookTarget> _allTargets = new();
 
         public FacebookTargetsWindow(FacebookSessionService session)
         {
@@ -40,7 +39,7 @@ namespace FenbeRo.Platforms.Facebook.Views
             await LoadTargetsAsync();
         }
 
-        private async System.Threading.Tasks.Task LoadTargetsAsync()
+        private async Task LoadTargetsAsync()
         {
             try
             {
@@ -165,7 +164,7 @@ namespace FenbeRo.Platforms.Facebook.Views
             await OpenSelectedAsync();
         }
 
-        private async System.Threading.Tasks.Task OpenSelectedAsync()
+        private async Task OpenSelectedAsync()
         {
             FacebookTarget? target = GetSelectedTarget();
 
