@@ -11,8 +11,6 @@
 using System.Text.Json;
 using FenbeRo.Core.Remote;
 using FenbeRo.Core.Tasks;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 
 namespace FenbeRo.Platforms.Facebook.Services;
 
@@ -1125,7 +1123,7 @@ $@"{{
 
             await Task.Delay(80, cancellationToken);
 
-            var mouseDown2 = JsonSerializer.Serialize(new
+            var mouseUpAfterDown = JsonSerializer.Serialize(new
             {
                 type = "mouseReleased",
                 x = x,
@@ -1137,7 +1135,7 @@ $@"{{
 
             await webView.CoreWebView2.CallDevToolsProtocolMethodAsync(
                 "Input.dispatchMouseEvent",
-                mouseDown2);
+                mouseUpAfterDown);
 
             DebugLog("FACEBOOK P CLICK: DONE");
 
