@@ -2,12 +2,6 @@
  * Extraction modes that choose which groups to collect: by privacy, posting permission, join
  * requirement or admin approval; the default value is OpenGroups.
  */
-using FenbeRo.Platforms.Facebook.Models;
-using Microsoft.Web.WebView2.Core;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Web;
-
 namespace FenbeRo.Platforms.Facebook.Services
 {
     public enum FacebookGroupExtractionMode

@@ -10,7 +10,6 @@
  */
 using FenbeRo.Core.Tasks;
 using FenbeRo.Platforms.Facebook.Models;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 
 namespace FenbeRo.Platforms.Facebook.Services

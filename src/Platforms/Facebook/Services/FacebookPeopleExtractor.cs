@@ -7,7 +7,6 @@
  * IsReady first.
  */
 using FenbeRo.Platforms.Facebook.Models;
-using Microsoft.Web.WebView2.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
