@@ -90,12 +90,12 @@ namespace FenbeRo.Platforms.Facebook.Services
 
             result.AnalyzedAt = DateTime.Now;
 
-            var current = _session.CurrentAccount;
+            var account = _session.CurrentAccount;
 
-            if (current != null)
+            if (account != null)
             {
-                result.SourceAccountId = current.Id;
-                result.SourceAccountName = current.Name;
+                result.SourceAccountId = account.Id;
+                result.SourceAccountName = account.Name;
             }
 
             // Recomputed from the parsed list rather than taken from the script's own count; a
